@@ -17,7 +17,7 @@ internal sealed class AppUpdater
     /// </summary>
     private static readonly HttpClient Http = new(new HttpClientHandler { AllowAutoRedirect = false })
     { Timeout = TimeSpan.FromMinutes(5) };
-    private static readonly Uri Feed = new("https://updates.example/");
+    private static readonly Uri Feed = new(Environment.GetEnvironmentVariable("RENVIREX_UPDATE_FEED") ?? "https://updates.example/");
     /// <summary>
     /// Every part except the last has exactly this size. A 20 MiB package is fetched as part-0 and
     /// part-1 of 8 MiB each and part-2 of 4 MiB.
@@ -69,7 +69,7 @@ internal sealed class AppUpdater
             using var response = await Http.GetAsync(new Uri(Feed, $"{channel}/latest.json"),
                 HttpCompletionOption.ResponseHeadersRead, timeout.Token);
             response.EnsureSuccessStatusCode();
-            await using var feedStream = await response.Content.ReadAsStreamAsync(timeout.Token);
+            using var feedStream = await response.Content.ReadAsStreamAsync(timeout.Token);
             using var manifest = new MemoryStream();
             // The manifest is capped at 64 KiB; a larger one throws IOException, which is reported
             // below.
@@ -224,7 +224,7 @@ internal sealed class AppUpdater
         try
         {
             string archive = Path.Combine(staged, "package.zip");
-            await using (var destination = new FileStream(archive, FileMode.CreateNew, FileAccess.Write, FileShare.None, 64 * 1024, true))
+            using (var destination = new FileStream(archive, FileMode.CreateNew, FileAccess.Write, FileShare.None, 64 * 1024, true))
             {
                 long remaining = release.Size;
                 for (int part = 0; remaining > 0; part++)
@@ -232,7 +232,7 @@ internal sealed class AppUpdater
                     long expected = Math.Min(remaining, PartSize);
                     using var response = await Http.GetAsync(new Uri(Feed, $"{channel}/{release.Version}/part-{part}"), HttpCompletionOption.ResponseHeadersRead, token);
                     response.EnsureSuccessStatusCode();
-                    await using Stream source = await response.Content.ReadAsStreamAsync(token);
+                    using Stream source = await response.Content.ReadAsStreamAsync(token);
                     long start = destination.Position;
                     await CopyBoundedAsync(source, destination, expected, token);
                     // CopyBoundedAsync rejects an oversized part; this check rejects a short one.
@@ -244,7 +244,7 @@ internal sealed class AppUpdater
                     progress.Report((int)((release.Size - remaining) * 100 / release.Size));
                 }
             }
-            await using (var verifiedInput = File.OpenRead(archive))
+            using (var verifiedInput = File.OpenRead(archive))
             {
                 // The checksum is computed over the file as written to disk, and the length is
                 // checked again before comparing.
