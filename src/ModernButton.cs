@@ -12,7 +12,7 @@ internal sealed class ModernButton : Button
     public ModernButton()
     {
         FlatStyle = FlatStyle.Flat; FlatAppearance.BorderSize = 0; Cursor = Cursors.Hand;
-        Font = new Font("Segoe UI", 10, FontStyle.Bold); BackColor = Color.Transparent;
+        Font = new Font("Segoe UI", 9.5f, FontStyle.Bold); BackColor = Color.Transparent;
     }
 
     protected override void OnPaint(PaintEventArgs e)
