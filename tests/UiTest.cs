@@ -51,6 +51,7 @@ public abstract class UiTest : IDisposable
 
     protected UpdateFeed Serve(string version, string notes, byte[] package)
     {
+        feed?.Dispose();
         feed = new UpdateFeed(Channel, version, notes, package);
         feed.Start(Port);
         return feed;
