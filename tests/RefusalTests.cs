@@ -4,14 +4,13 @@ namespace RenviRex.Tests;
 
 public sealed class RefusalTests : UiTest
 {
-    private static readonly byte[] Executable = Enumerable.Range(0, 4096).Select(i => (byte)(i * 7)).ToArray();
     private static readonly string Hash = new('a', 64);
 
     /// <summary>Checks against a feed whose latest.json is replaced; returns what the single dialog says.</summary>
-    private string Refused(Func<UpdateFeed, byte[]> latest)
+    private string Refused(byte[] latest)
     {
         var feed = Serve(Newer, "Notes", Package("Citadel.exe", Executable));
-        feed.Latest = latest(feed);
+        feed.Latest = latest;
         Run(() => new Form(), owner => new AppUpdater(Channel, "Citadel.exe").CheckAsync(owner, true), dialog => "Close");
         Assert.Equal(0, feed.PartRequests);
         Assert.Equal("Update unavailable", Assert.Single(Dialogs).Title);
@@ -21,15 +20,12 @@ public sealed class RefusalTests : UiTest
     [Fact]
     public void AlteredPayloadAndOversizedManifestAreRefused()
     {
-        Assert.Equal("The update metadata is not signed by the update feed.", Refused(feed =>
-        {
-            byte[] payload = UpdateFeed.Metadata(Channel, Newer, "Notes", Hash, 1);
-            byte[] signature = UpdateFeed.Sign(payload);
-            payload[payload.Length - 2] ^= 1;
-            return UpdateFeed.Envelope(payload, signature);
-        }));
+        byte[] payload = UpdateFeed.Metadata(Channel, Newer, "Notes", Hash, 1);
+        byte[] signature = UpdateFeed.Sign(payload);
+        payload[payload.Length - 2] ^= 1;
+        Assert.Equal("The update metadata is not signed by the update feed.", Refused(UpdateFeed.Envelope(payload, signature)));
         Dialogs.Clear();
-        Assert.Equal("The update exceeded its expected size.", Refused(_ => Enumerable.Repeat((byte)' ', 64 * 1024 + 1).ToArray()));
+        Assert.Equal("The update exceeded its expected size.", Refused(Enumerable.Repeat((byte)' ', 64 * 1024 + 1).ToArray()));
     }
 
     public static TheoryData<string?, string, string, long, int> InvalidMetadata => new()
@@ -48,7 +44,7 @@ public sealed class RefusalTests : UiTest
     [MemberData(nameof(InvalidMetadata))]
     public void SignedMetadataBreakingARuleIsRefused(string? channel, string version, string sha256, long size, int notes)
     {
-        Assert.Equal("The signed update metadata is invalid.", Refused(_ =>
+        Assert.Equal("The signed update metadata is invalid.", Refused(
             UpdateFeed.Signed(UpdateFeed.Metadata(channel ?? Channel, version, new string('n', notes), sha256, size))));
     }
 

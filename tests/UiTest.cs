@@ -8,7 +8,7 @@ using RenviRex.Stubs;
 namespace RenviRex.Tests;
 
 /// <summary>
-/// Runs a job on a UI thread of its own and answers each dialog that opens by clicking one of its
+/// Runs a job on the test run's UI thread and answers each dialog that opens by clicking one of its
 /// buttons, as a user would.
 /// </summary>
 public abstract class UiTest : IDisposable
@@ -32,6 +32,7 @@ public abstract class UiTest : IDisposable
 
     protected sealed record Dialog(Form Form, string Title, string Notes, string[] Buttons);
 
+    protected static readonly byte[] Executable = Enumerable.Range(0, 4096).Select(i => (byte)(i * 31)).ToArray();
     protected static string Newer => $"{Version.Parse(AppUpdater.CurrentVersion).Major + 1}.5";
 
     /// <summary>A zip holding the executable and, for a package of several parts, padding that does not compress.</summary>

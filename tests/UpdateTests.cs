@@ -2,8 +2,6 @@ namespace RenviRex.Tests;
 
 public sealed class UpdateTests : UiTest
 {
-    private static readonly byte[] Executable = Enumerable.Range(0, 4096).Select(i => (byte)(i * 31)).ToArray();
-
     [Fact]
     public void EqualVersionIsUpToDateAndRunsTheOlderFolderHook()
     {
