@@ -9,7 +9,7 @@ public sealed class RefusalTests : UiTest
     /// <summary>Checks against a feed whose latest.json is replaced; returns what the single dialog says.</summary>
     private string Refused(byte[] latest)
     {
-        var feed = Serve(Newer, "Notes", Package("Citadel.exe", Executable));
+        var feed = Serve(Newer, "Notes", Package("Citadel.exe"));
         feed.Latest = latest;
         Run(() => new Form(), owner => new AppUpdater(Channel, "Citadel.exe").CheckAsync(owner, true), dialog => "Close");
         Assert.Equal(0, feed.PartRequests);
@@ -55,7 +55,7 @@ public sealed class RefusalTests : UiTest
     public void BrokenDownloadIsRefusedAndLeavesNoFolder(string fault, string message)
     {
         var installed = new List<string>();
-        var feed = Serve(Newer, "Notes", Package(fault == "no executable" ? "Other.exe" : "Citadel.exe", Executable));
+        var feed = Serve(Newer, "Notes", Package(fault == "no executable" ? "Other.exe" : "Citadel.exe"));
         byte[] part = feed.Parts[0];
         if (fault == "altered") part[part.Length / 2] ^= 1;
         if (fault == "short") feed.Parts[0] = part.Take(part.Length / 2).ToArray();
@@ -79,7 +79,7 @@ public sealed class RefusalTests : UiTest
     {
         var tops = new List<int>();
         int maximum = 0;
-        Serve(Newer, string.Join("\n", Enumerable.Range(1, 60).Select(i => $"Line {i}")), Package("Citadel.exe", Executable));
+        Serve(Newer, string.Join("\n", Enumerable.Range(1, 60).Select(i => $"Line {i}")), Package("Citadel.exe"));
         Run(() => new Form(), owner => new AppUpdater(Channel, "Citadel.exe").CheckAsync(owner, true), dialog =>
         {
             var body = dialog.Form.Controls.Find("updateNotes", true).Single();
@@ -103,7 +103,7 @@ public sealed class RefusalTests : UiTest
     [Fact]
     public void EscapeWithShortNotesAnswersLater()
     {
-        var feed = Serve(Newer, "Short notes", Package("Citadel.exe", Executable));
+        var feed = Serve(Newer, "Short notes", Package("Citadel.exe"));
         Run(() => new Form(), owner => new AppUpdater(Channel, "Citadel.exe").CheckAsync(owner, true), dialog =>
         {
             var panel = dialog.Form.Controls.Find("updateNotes", true).Single().Parent;

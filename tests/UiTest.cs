@@ -30,18 +30,18 @@ public abstract class UiTest : IDisposable
     protected readonly List<Dialog> Dialogs = new();
     private UpdateFeed? feed;
 
-    protected sealed record Dialog(Form Form, string Title, string Notes, string[] Buttons);
+    protected sealed record Dialog(Form Form, string Title, string Notes);
 
     protected static readonly byte[] Executable = Enumerable.Range(0, 4096).Select(i => (byte)(i * 31)).ToArray();
     protected static string Newer => $"{Version.Parse(AppUpdater.CurrentVersion).Major + 1}.5";
 
-    /// <summary>A zip holding the executable and, for a package of several parts, padding that does not compress.</summary>
-    protected static byte[] Package(string entry, byte[] executable, int padding = 0)
+    /// <summary>A zip holding Executable under entry and, for a package of several parts, padding that does not compress.</summary>
+    protected static byte[] Package(string entry, int padding = 0)
     {
         using var stream = new MemoryStream();
         using (var zip = new ZipArchive(stream, ZipArchiveMode.Create))
         {
-            using (var file = zip.CreateEntry(entry).Open()) file.Write(executable, 0, executable.Length);
+            using (var file = zip.CreateEntry(entry).Open()) file.Write(Executable, 0, Executable.Length);
             var filler = new byte[padding];
             new Random(7).NextBytes(filler);
             using var data = zip.CreateEntry("data.bin", CompressionLevel.NoCompression).Open();
@@ -118,8 +118,7 @@ public abstract class UiTest : IDisposable
                         if (form == owner || !form.Visible || !answered.Add(form)) continue;
                         var layout = (TableLayoutPanel)form.Controls[0].Controls[0];
                         var dialog = new Dialog(form, layout.GetControlFromPosition(0, 1).Text,
-                            form.Controls.Find("updateNotes", true).Single().Text,
-                            All(form).OfType<Button>().Select(b => b.Text).ToArray());
+                            form.Controls.Find("updateNotes", true).Single().Text);
                         Dialogs.Add(dialog);
                         if (answer(dialog) is string click) All(form).OfType<Button>().Single(b => b.Text == click).PerformClick();
                     }

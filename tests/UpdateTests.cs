@@ -6,7 +6,7 @@ public sealed class UpdateTests : UiTest
     public void EqualVersionIsUpToDateAndRunsTheOlderFolderHook()
     {
         bool ran = false;
-        Serve(AppUpdater.CurrentVersion, "Same", Package("Citadel.exe", Executable));
+        Serve(AppUpdater.CurrentVersion, "Same", Package("Citadel.exe"));
         Run(() => new Form(), owner => new AppUpdater(Channel, "Citadel.exe").CheckAsync(owner, true,
             updateOlderFolder: () => { ran = true; return Task.CompletedTask; }), dialog => "Update older folder");
         var shown = Assert.Single(Dialogs);
@@ -20,7 +20,7 @@ public sealed class UpdateTests : UiTest
     {
         var installed = new List<string>();
         var stages = new List<string>();
-        var feed = Serve(Newer, "Faster scans.", Package("Citadel.exe", Executable, 17 * 1024 * 1024));
+        var feed = Serve(Newer, "Faster scans.", Package("Citadel.exe", 17 * 1024 * 1024));
         Assert.Equal(3, feed.Parts.Count);
         Run(() => new Form(), async owner =>
         {
@@ -44,7 +44,7 @@ public sealed class UpdateTests : UiTest
     public void LaterDownloadsNothing()
     {
         var installed = new List<string>();
-        var feed = Serve(Newer, "Faster scans.", Package("Citadel.exe", Executable));
+        var feed = Serve(Newer, "Faster scans.", Package("Citadel.exe"));
         Run(() => new Form(), owner => new AppUpdater(Channel, "Citadel.exe", installInPlace: installed.Add).CheckAsync(owner, true),
             dialog => "Later");
         Assert.Single(Dialogs);
@@ -56,7 +56,7 @@ public sealed class UpdateTests : UiTest
     public void DeferredRestartKeepsTheVerifiedCopyAndTheWindow()
     {
         var installed = new List<string>();
-        Serve(Newer, "Faster scans.", Package("Citadel.exe", Executable));
+        Serve(Newer, "Faster scans.", Package("Citadel.exe"));
         Run(() => new Form(), async owner =>
         {
             await new AppUpdater(Channel, "Citadel.exe", installInPlace: installed.Add).CheckAsync(owner, true, canRestart: () => false);
