@@ -5,15 +5,20 @@ public sealed class StartTests : UiTest
     [Fact]
     public void CheckForUpdatesReportsAnUnreachableFeed()
     {
-        Run(Program.CreateMainWindow, async window =>
+        var stages = new List<string>();
+        Run(() =>
         {
-            var status = (Label)window.Controls.Find("updateStatus", true).Single();
-            // The silent check at Shown runs first, shows its stage, and ends without a dialog.
-            Assert.Equal("Checking for updates…", status.Text);
-            await Until(() => status.Text == "");
+            Form window = Program.CreateMainWindow();
+            window.Controls.Find("updateStatus", true).Single().TextChanged += (label, _) => stages.Add(((Label)label).Text);
+            return window;
+        }, async window =>
+        {
+            // The silent check at Shown shows its stage and ends without a dialog; it may end before the job starts.
+            await Until(() => stages.LastOrDefault() == "");
+            Assert.Equal("Checking for updates…", stages.First());
             Assert.Empty(Dialogs);
             All(window).OfType<Button>().Single(b => b.Text == "Check for updates").PerformClick();
-            await Until(() => Dialogs.Count == 1 && status.Text == "");
+            await Until(() => Dialogs.Count == 1 && stages.Last() == "");
         }, dialog => "Close");
         var shown = Assert.Single(Dialogs);
         Assert.Equal("Update unavailable", shown.Title);
