@@ -63,8 +63,8 @@ internal sealed class AppUpdater
         UpdateStageChanged?.Invoke("Checking for updates…");
         try
         {
-            // This one token bounds the whole check, including the prompt and the download started
-            // below.
+            // This token bounds only the feed request and the manifest read, not the prompt or the
+            // download below: the progress dialog's Cancel stops the download.
             using var timeout = new CancellationTokenSource(TimeSpan.FromMinutes(6));
             using var response = await Http.GetAsync(new Uri(Feed, $"{channel}/latest.json"),
                 HttpCompletionOption.ResponseHeadersRead, timeout.Token);
@@ -91,7 +91,7 @@ internal sealed class AppUpdater
             }
             if (!ShowDialog(owner, $"Version {FormatDisplayVersion(Version.Parse(release.Version))} is available", release.Notes, "Update and restart")) return;
             UpdateStageChanged?.Invoke("Downloading the update…");
-            string? path = await DownloadWithProgressAsync(owner, Version.Parse(release.Version), timeout.Token,
+            string? path = await DownloadWithProgressAsync(owner, Version.Parse(release.Version), CancellationToken.None,
                 async (token, progress) => await DownloadAsync(release, token,
                     new Progress<int>(percent => { progress.Report(percent); UpdateStageChanged?.Invoke(
                         percent == 100 ? "Verifying the signed update…" : $"Downloading · {percent}%"); })),
