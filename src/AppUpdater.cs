@@ -107,17 +107,17 @@ internal sealed class AppUpdater
                 var start = new ProcessStartInfo(path) { UseShellExecute = true, WorkingDirectory = Path.GetDirectoryName(path) };
                 using (Process.Start(start)) { }
             }
-            void Installed(object? sender, FormClosedEventArgs e)
+            void OwnerClosed(object? sender, FormClosedEventArgs e)
             {
                 if (launchAfterExit is null) LaunchInstalled();
                 else launchAfterExit(LaunchInstalled);
             }
             // Subscribe before Close so the launch runs only once the window has actually closed.
-            owner.FormClosed += Installed;
+            owner.FormClosed += OwnerClosed;
             owner.Close();
             // A FormClosing handler can cancel the close; the form then stays undisposed and
             // unsubscribing keeps a later close from launching the update.
-            if (!owner.IsDisposed) owner.FormClosed -= Installed;
+            if (!owner.IsDisposed) owner.FormClosed -= OwnerClosed;
         }
         catch (Exception exception) when (exception is HttpRequestException or IOException or UnauthorizedAccessException or CryptographicException or FormatException or JsonException or OperationCanceledException)
         { if (interactive && !owner.IsDisposed) ShowDialog(owner, "Update unavailable", exception is OperationCanceledException ? "The update request timed out." : exception.Message); }
