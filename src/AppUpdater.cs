@@ -189,7 +189,7 @@ internal sealed class AppUpdater
             if (shell is null) return false;
             string shortcutPath = Path.Combine(programsDirectory, "Citadel (Current).lnk");
             var shortcut = shell.CreateShortcut(shortcutPath);
-            string currentTarget = (string)shortcut.TargetPath;
+            string currentTarget = shortcut.TargetPath;
             if (string.Equals(currentTarget, target, StringComparison.OrdinalIgnoreCase)) return true;
             // A shortcut that already points at a newer build is left as it is. If either file's
             // version cannot be read, the shortcut is overwritten.
